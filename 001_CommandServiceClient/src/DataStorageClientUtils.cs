@@ -120,57 +120,7 @@ namespace CommandServiceClient
         /// <returns>True for success</returns>
         public static bool dumpFolder(string strFolderPath, bool bRecreate)
         {
-            // Makes up to 10 attempts with a one-second pause after each failure. After the first
-            // successful delete, retryCount is reset to 0, so recreation gets a fresh 10 attempts.
-            int maxRetry = 10;
-            int retryCount = 0;
-
-            bool recreated = false;
-            while (retryCount < maxRetry)
-            {
-
-                try
-                {
-                    System.IO.Directory.Delete(strFolderPath, true);
-                    LogMessage("Dumped directory: " + strFolderPath + " and its contents.");
-
-                    if(bRecreate)
-                    {
-                        if (!recreated)
-                        {
-                            retryCount = 0;
-                            recreated = true;
-                        }
-                        // Loops until the folder is visible. A delete that has not fully completed
-                        // can make a newly created folder disappear.
-                        do
-                        {
-                            System.IO.Directory.CreateDirectory(strFolderPath);
-                        } while (!System.IO.Directory.Exists(strFolderPath));
-
-                        LogMessage("Recreated directory: " + strFolderPath);
-                    }
-
-                    return true;
-                }
-                catch (Exception e)
-                {
-                    // A failure after the delete has succeeded is logged as a recreation failure,
-                    // and the next attempt deletes again.
-                    if (recreated)
-                    {
-                        LogMessage("Was unable to recreate directory: " + strFolderPath + " . Retry count: " + ++retryCount);
-                    }
-                    else
-                    {
-                        LogMessage("Was unable to dump directory: " + strFolderPath + " and its contents. Retry count: " + ++retryCount);
-                    }
-                    LogMessage(e.Message);
-                    System.Threading.Thread.Sleep(1000);
-                }
-            }
-
-            return false;
+            return DataStorageUtility.DataStorageUtils.dumpFolder(strFolderPath, bRecreate);
         }
 
         static string m_strCurrentProcessName = string.Empty;

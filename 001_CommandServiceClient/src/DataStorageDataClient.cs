@@ -14,12 +14,6 @@ using DataStorage.Data;
 using DataStorage.Data.ServiceContracts;
 using CommandServiceClient;
 using DataStorageDataContract;
-
-using Autodesk.Social.Services.Files.ServiceContracts;
-
-
-using Autodesk.Social.Services.Files.DataContracts;
-using Autodesk.Social.Services.Files.Autodesk.Social.Services.Files.DataContracts;
 using DataStorageUtility;
  
 namespace CommandServiceClient

@@ -5,7 +5,6 @@ using System.ServiceModel;
 using System.ServiceModel.Channels;
 
 using DataStorageDataContract;
-using Autodesk.Social.Services.Files.ServiceContracts.Client.Internals;
 using DataStorage.Data.ServiceContracts;
 using DataStorage.Data;
 using DataStorageUtility;

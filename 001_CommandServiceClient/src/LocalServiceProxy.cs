@@ -48,7 +48,7 @@ namespace CommandServiceClient
             }
 
             LocalServiceProxyRecord recordNew = new LocalServiceProxyRecord(localServerName, bFastResponse,
-                ProxyGenerator<ILocalService>.Proxy((bFastResponse ? ProxyEndpoint.FastResponseLocal : ProxyEndpoint.ShortTimeLocal), localServerName));
+                ProxyGenerator<ILocalService>.Proxy((bFastResponse ? ProxyEndpoint.FastResponseLocal : ProxyEndpoint.Local), localServerName));
             sLocalServiceProxies.Add(recordNew);
             return recordNew.serviceClient;
         }

@@ -1,5 +1,4 @@
 using System.Data.SQLite;
-using DataStorageUtility.SQLite;
 
 namespace DataStorageUtility
 {

@@ -60,7 +60,7 @@ namespace DataStorageUtility
                     catch(SQLiteException ex)
                     {
                         // Only Busy is retried; every other SQLite error propagates.
-                        if (ex.ErrorCode == SQLiteErrorCode.Busy)
+                        if (ex.ResultCode == SQLiteErrorCode.Busy)
                         {
                             DataStorageUtils.LogMessage("SQLite: Cannot acquire lock. Thread " + Thread.CurrentThread.Name + " busy");
                             Thread.Sleep(500);

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DataStorageUtility.Extensions;
 using DataStorageUtility.OleFile;
 using System.IO;
 

@@ -297,7 +297,7 @@ namespace DataStorageUtility.OleFile
             Guid iid_IStorage = new Guid(IID_IStorage.ToByteArray());
             uint erroCode = Win32APIs.StgCreateStorageEx(StoragePath,
                             (int)grfMode,
-                            (int)Win32APIs.STORAGETYPE_Enumeration.STGFMT_DOCFILE,
+                            (int)STGFMT.STGFMT_DOCFILE,
                             0, IntPtr.Zero, IntPtr.Zero, ref iid_IStorage, out iStorage);
             // Any non-S_OK result throws, so the false returns below cover only a null or
             // non-IStorage object.
@@ -331,7 +331,7 @@ namespace DataStorageUtility.OleFile
             object iStorage;
             Guid iid_IStorage = new Guid(IID_IStorage.ToByteArray());
             uint erroCode = Win32APIs.StgOpenStorageEx(StoragePath,
-                            grfMode, (int)Win32APIs.STORAGETYPE_Enumeration.STGFMT_DOCFILE,
+                            grfMode, (int)STGFMT.STGFMT_DOCFILE,
                             0, IntPtr.Zero, IntPtr.Zero, ref iid_IStorage, out iStorage);
             if (erroCode != Win32APIs.S_OK)
             {
