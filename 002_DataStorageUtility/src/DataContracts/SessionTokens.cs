@@ -5,9 +5,11 @@ using System.ServiceModel;
 namespace DataStorageDataContract
 {
   /// <summary>
-  /// Identifies the user, machine and operation behind a service call.
+  /// Identifies the user, machine and operation behind a service call; a model token may stand
+  /// where this is declared.
   /// </summary>
   [DataContract]
+  [KnownType(typeof(ServiceModelSessionToken))]
   public class ServiceSessionToken
   {
     private const char sSeparator = ';';
