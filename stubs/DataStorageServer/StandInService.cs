@@ -170,7 +170,8 @@ namespace DataStorageServer
         }
 
         /// <summary>
-        /// Sends a file of a model's data folder, asked for as "&lt;model&gt;_backup/&lt;file&gt;|&lt;token&gt;".
+        /// Sends a file of a model's data folder, asked for as "&lt;model&gt;_backup/&lt;file&gt;|&lt;token&gt;",
+        /// and prints its name.
         /// </summary>
         public FileDownloadMessageStream DownloadFile(FileDownloadMessage request)
         {
@@ -185,6 +186,7 @@ namespace DataStorageServer
             if (!File.Exists(file))
                 throw new FaultException("No such model data file: " + source);
 
+            Console.WriteLine("Download " + source);
             FileDownloadMessageStream reply = new FileDownloadMessageStream();
             reply.Stream = new MemoryStream(File.ReadAllBytes(file));
             return reply;

@@ -1,0 +1,113 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using CommandServiceClient;
+using CommandServiceClient.Exceptions;
+using DataStorage.Data;
+using DataStorageServer;
+using DataStorageUtility.ModelStorage;
+using Xunit;
+
+namespace DataStorage.Tests
+{
+    // C1: the bundled model file from a central model, and U6: the argument checks of RvtFile.
+    public class BundledFileTests : IDisposable
+    {
+        private readonly FramingServer mServer = StandIn.Start();
+        private string mServerName;
+
+        public BundledFileTests()
+        {
+            mServerName = StandIn.Name(mServer);
+        }
+
+        public void Dispose()
+        {
+            mServer.Dispose();
+        }
+
+        private static string[] DownloadFolders()
+        {
+            return Directory.GetDirectories(Path.GetTempPath(), "RevitServerTool_ModelDataFileDownload_*");
+        }
+
+        [Fact]
+        public void TheBundledFileIsBuiltFromTheLatestStreams()
+        {
+            string destination = Path.Combine(TestEnvironment.NewFolder("bundle"), "Hotel.rvt");
+            string[] foldersBefore = DownloadFolders();
+            StringWriter serverOutput = new StringWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(serverOutput);
+            try
+            {
+                if (OperatingSystem.IsWindows())
+                {
+                    Assert.True(DataStorageToolClient.CreateRvtFileFromCentralModel(StandIn.Model, destination, ref mServerName, "alice", false, false));
+                    Assert.True(File.Exists(destination));
+                }
+                else
+                {
+                    // Writing the compound file needs COM structured storage (ole32), which exists on
+                    // Windows only: elsewhere the runtime refuses to marshal its COM interfaces.
+                    Assert.Throws<System.Runtime.InteropServices.MarshalDirectiveException>(() => DataStorageToolClient.CreateRvtFileFromCentralModel(StandIn.Model, destination, ref mServerName, "alice", false, false));
+                }
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+
+            string[] downloads = serverOutput.ToString().Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries);
+            Assert.Equal(11, downloads.Length);
+            Assert.Contains("Download Hotel_backup/global.2.dat", downloads);
+            Assert.Contains("Download Hotel_backup/1_2.rws", downloads);
+            Assert.DoesNotContain("Download Hotel_backup/global.1.dat", downloads);
+            Assert.Equal(foldersBefore, DownloadFolders());
+            Assert.Equal(LockStatus.Success, DataStorageDataClient.LockData(StandIn.Token("bob"), 129, mServerName));
+        }
+
+        [Fact]
+        public void AnExistingDestinationIsRefusedBeforeAnyLock()
+        {
+            string destination = Path.Combine(TestEnvironment.NewFolder("bundle"), "Hotel.rvt");
+            File.WriteAllText(destination, "kept");
+            Assert.Equal(LockStatus.Success, DataStorageDataClient.LockData(StandIn.Token("bob"), 129, mServerName));
+
+            Assert.Throws<DestinationPathExistsException>(() => DataStorageToolClient.CreateRvtFileFromCentralModel(StandIn.Model, destination, ref mServerName, "alice", false, false));
+            Assert.Equal("kept", File.ReadAllText(destination));
+        }
+
+        [Fact]
+        public void AUserAndAFreeModelAreRequired()
+        {
+            string destination = Path.Combine(TestEnvironment.NewFolder("bundle"), "Hotel.rvt");
+            Assert.Throws<ArgumentNullException>(() => DataStorageToolClient.CreateRvtFileFromCentralModel(StandIn.Model, destination, ref mServerName, "", false, false));
+
+            Assert.Equal(LockStatus.Success, DataStorageDataClient.LockData(StandIn.Token("bob"), 129, mServerName));
+            Assert.Throws<ServerModelLockBusyException>(() => DataStorageToolClient.CreateRvtFileFromCentralModel(StandIn.Model, destination, ref mServerName, "alice", false, false));
+            Assert.False(File.Exists(destination));
+        }
+
+        [Fact]
+        public void WithoutAConfiguredServerNoServerIsSpecified()
+        {
+            string destination = Path.Combine(TestEnvironment.NewFolder("bundle"), "Hotel.rvt");
+            Assert.Throws<ServerNotSpecifiedException>(() => DataStorageToolClient.CreateRvtFileFromCentralModel(StandIn.Model, destination, "alice"));
+        }
+
+        [Fact]
+        public void RvtFileArgumentChecksReturnFalseWithoutTouchingDisk()
+        {
+            string destination = Path.Combine(TestEnvironment.Root, "unwritten", "Model.rvt");
+            Dictionary<string, string> streams = new Dictionary<string, string> { { "global", "global.1.dat" } };
+            Dictionary<int, string> elements = new Dictionary<int, string> { { 0, "0_1.rws" } };
+
+            Assert.False(RvtFile.GenerateRvtFileFromModelFolder(new Dictionary<string, string>(), elements, DataFormatVersion.DataFormat_03, destination));
+            Assert.False(RvtFile.GenerateRvtFileFromModelFolder(streams, new Dictionary<int, string>(), DataFormatVersion.DataFormat_03, destination));
+            Assert.False(RvtFile.GenerateRvtFileFromModelFolder(streams, elements, DataFormatVersion.DataFormat_03, ""));
+            Assert.False(Directory.Exists(Path.GetDirectoryName(destination)));
+        }
+    }
+}
