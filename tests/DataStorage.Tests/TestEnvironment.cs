@@ -30,7 +30,7 @@ namespace DataStorage.Tests
 
         /// <summary>
         /// Writes the shipped config with the given storage root, or without the data storage
-        /// section when storagePath is null.
+        /// section and its declaration when storagePath is null.
         /// </summary>
         public static void WriteConfig(string storagePath)
         {
@@ -38,9 +38,15 @@ namespace DataStorage.Tests
             doc.LoadXml(ShippedConfig);
             XmlElement section = (XmlElement)doc.SelectSingleNode("/configuration/DataStorageServiceConfiguration");
             if (storagePath == null)
+            {
                 section.ParentNode.RemoveChild(section);
+                XmlNode declaration = doc.SelectSingleNode("/configuration/configSections/section[@name='DataStorageServiceConfiguration']");
+                declaration.ParentNode.RemoveChild(declaration);
+            }
             else
+            {
                 section.SetAttribute("DefaultStoragePath", storagePath);
+            }
             doc.Save(ConfigPath);
         }
 
