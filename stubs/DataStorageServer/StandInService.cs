@@ -158,6 +158,9 @@ namespace DataStorageServer
                 return mDataLocks.ContainsKey(sessionToken.ModelPath);
         }
 
+        /// <summary>
+        /// This stand-in takes no admin locks, so no model is ever locked by one.
+        /// </summary>
         public IsModelLockedByAdminResponseMessage IsModelLockedByAdmin(IsModelLockedByAdminMessage request)
         {
             return new IsModelLockedByAdminResponseMessage();

@@ -26,6 +26,7 @@ namespace DataStorage.Tests
             Directory.CreateDirectory(StoragePath);
             WriteConfig(StoragePath);
             AppDomain.CurrentDomain.SetData("APP_CONFIG_FILE", ConfigPath);
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) => Directory.Delete(Root, true);
         }
 
         /// <summary>
