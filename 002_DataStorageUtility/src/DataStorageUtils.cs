@@ -123,7 +123,8 @@ namespace DataStorageUtility
     }
 
     /// <summary>
-    /// True for a bare IPv6 address such as "::1"; false for host names and IPv4 addresses.
+    /// True for an IPv6 address such as "::1" (bracketed or not); false for host names and IPv4
+    /// addresses.
     /// </summary>
     public static bool isPrimaryIPv6Address(string host)
     {
