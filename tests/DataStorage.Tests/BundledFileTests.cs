@@ -29,7 +29,7 @@ namespace DataStorage.Tests
 
         private static string[] DownloadFolders()
         {
-            return Directory.GetDirectories(Path.GetTempPath(), "RevitServerTool_ModelDataFileDownload_*");
+            return Directory.GetDirectories(Path.GetTempPath(), "*_ModelDataFileDownload_*");
         }
 
         [Fact]
