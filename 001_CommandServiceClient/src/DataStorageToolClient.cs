@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using DataStorage.Data;
 using DataStorageDataContract;
@@ -528,8 +529,8 @@ namespace CommandServiceClient
             private static TimeSpan WaitBetweenAttempts { get { return TimeSpan.FromSeconds(10); } }
 
             /// <summary>
-            /// These statics hold the state of a single download. Concurrent downloadFiles calls in
-            /// one process would overwrite each other's values.
+            /// These statics hold the state of a single download; downloadFiles is synchronized, so
+            /// concurrent calls in one process take turns and do not overwrite each other's values.
             /// </summary>
             private static string MODEL_SERVER { get; set; }
             private static string MODEL_PATH { get; set; }
@@ -544,6 +545,7 @@ namespace CommandServiceClient
             /// <param name="localServer">The local Revit Server serving model_path.</param>
             /// <param name="user">The user code to use in the central access service call.</param>
             /// <returns>True on success.</returns>
+            [MethodImpl(MethodImplOptions.Synchronized)]
             public static bool downloadFiles(string modelPath, string targetDir, string localServer, string user)
             {
                 try

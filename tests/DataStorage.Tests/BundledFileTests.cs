@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using CommandServiceClient;
 using CommandServiceClient.Exceptions;
 using DataStorage.Data;
@@ -32,40 +33,72 @@ namespace DataStorage.Tests
             return Directory.GetDirectories(Path.GetTempPath(), "*_ModelDataFileDownload_*");
         }
 
-        [Fact]
-        public void TheBundledFileIsBuiltFromTheLatestStreams()
+        /// <summary>
+        /// Creates the bundled file of the model at the destination, and gives what the stand-in
+        /// printed meanwhile (one line a download).
+        /// </summary>
+        private string[] CreateBundledFiles(params (string Model, string Destination)[] files)
         {
-            string destination = Path.Combine(TestEnvironment.NewFolder("bundle"), "Hotel.rvt");
-            string[] foldersBefore = DownloadFolders();
             StringWriter serverOutput = new StringWriter();
             TextWriter console = Console.Out;
             Console.SetOut(serverOutput);
             try
             {
-                if (OperatingSystem.IsWindows())
+                Exception[] failures = new Exception[files.Length];
+                Thread[] threads = files.Select((file, i) => new Thread(() =>
                 {
-                    Assert.True(DataStorageToolClient.CreateRvtFileFromCentralModel(StandIn.Model, destination, ref mServerName, "alice", false, false));
-                    Assert.True(File.Exists(destination));
-                }
-                else
+                    string server = mServerName;
+                    try
+                    {
+                        Assert.True(DataStorageToolClient.CreateRvtFileFromCentralModel(file.Model, file.Destination, ref server, "alice", false, false));
+                        Assert.True(File.Exists(file.Destination));
+                    }
+                    catch (Exception e)
+                    {
+                        failures[i] = e;
+                    }
+                })).ToArray();
+                Array.ForEach(threads, thread => thread.Start());
+                Array.ForEach(threads, thread => thread.Join());
+                // Writing the compound file needs COM structured storage (ole32), which exists on
+                // Windows only: elsewhere the runtime refuses to marshal its COM interfaces.
+                foreach (Exception failure in failures)
                 {
-                    // Writing the compound file needs COM structured storage (ole32), which exists on
-                    // Windows only: elsewhere the runtime refuses to marshal its COM interfaces.
-                    Assert.Throws<System.Runtime.InteropServices.MarshalDirectiveException>(() => DataStorageToolClient.CreateRvtFileFromCentralModel(StandIn.Model, destination, ref mServerName, "alice", false, false));
+                    if (OperatingSystem.IsWindows())
+                        Assert.Null(failure);
+                    else
+                        Assert.IsType<System.Runtime.InteropServices.MarshalDirectiveException>(failure);
                 }
             }
             finally
             {
                 Console.SetOut(console);
             }
+            return serverOutput.ToString().Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries);
+        }
 
-            string[] downloads = serverOutput.ToString().Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries);
+        [Fact]
+        public void TheBundledFileIsBuiltFromTheLatestStreams()
+        {
+            string destination = Path.Combine(TestEnvironment.NewFolder("bundle"), "Hotel.rvt");
+            string[] foldersBefore = DownloadFolders();
+            string[] downloads = CreateBundledFiles((StandIn.Model, destination));
             Assert.Equal(11, downloads.Length);
             Assert.Contains("Download Hotel_backup/global.2.dat", downloads);
             Assert.Contains("Download Hotel_backup/1_2.rws", downloads);
             Assert.DoesNotContain("Download Hotel_backup/global.1.dat", downloads);
             Assert.Equal(foldersBefore, DownloadFolders());
             Assert.Equal(LockStatus.Success, DataStorageDataClient.LockData(StandIn.Token("bob"), 129, mServerName));
+        }
+
+        [Fact]
+        public void TwoModelsBundledAtOnceEachGetTheirOwnFiles()
+        {
+            StandIn.CopyFolder(Path.Combine(TestEnvironment.StoragePath, StandIn.Model), Path.Combine(TestEnvironment.StoragePath, "Annex.rvt"));
+            string folder = TestEnvironment.NewFolder("bundle");
+            string[] downloads = CreateBundledFiles((StandIn.Model, Path.Combine(folder, "Hotel.rvt")), ("Annex.rvt", Path.Combine(folder, "Annex.rvt")));
+            Assert.Equal(11, downloads.Count(line => line.StartsWith("Download Hotel_backup/")));
+            Assert.Equal(11, downloads.Count(line => line.StartsWith("Download Annex_backup/")));
         }
 
         [Fact]

@@ -52,7 +52,7 @@ namespace DataStorage.Tests
             get { return Path.Combine(TestEnvironment.StoragePath, Model, "Data"); }
         }
 
-        private static void CopyFolder(string source, string target)
+        internal static void CopyFolder(string source, string target)
         {
             Directory.CreateDirectory(target);
             foreach (string file in Directory.GetFiles(source))
