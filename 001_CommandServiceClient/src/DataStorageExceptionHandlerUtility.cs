@@ -21,7 +21,8 @@ namespace CommandServiceClient
         static public bool IsServiceCommunicationException(Exception e)
         {
             // Local-to-central faults are checked first because they are FaultExceptions, which
-            // are not CommunicationExceptions and would not match the checks below.
+            // derive from CommunicationException but are server faults, so the checks below
+            // leave them out.
             if (IsLocalToCentralCommunicationException(e))
             {
                 return true;
@@ -29,7 +30,7 @@ namespace CommandServiceClient
 
             // TimeoutException and ObjectDisposedException are not CommunicationException
             // subclasses, so they are listed on their own.
-            if (e is CommunicationException ||
+            if ((e is CommunicationException && !(e is FaultException)) ||
                 e is System.ObjectDisposedException ||
                 e is System.TimeoutException ||
                 e is System.ServiceModel.ServiceActivationException)

@@ -68,8 +68,9 @@ namespace DataStorage.Tests
             Assert.Throws<ServerModelMissingException>(() => DataStorageDataClient.LockData(StandIn.Token("alice", "Missing.rvt"), 129, Server));
             ServerCommunicationException e = Assert.Throws<ServerCommunicationException>(() => DataStorageDataClient.ModelDataFormatVersion(StandIn.Token("alice"), StandIn.Silent()));
             Assert.IsAssignableFrom<System.ServiceModel.EndpointNotFoundException>(e.InnerException);
-            e = Assert.Throws<ServerCommunicationException>(() => DataStorageDataClient.DownloadFileWithPrivateProxy(StandIn.Token("alice"), "Hotel_backup/none.dat", Path.Combine(TestEnvironment.Root, "none.dat"), Server));
-            Assert.Contains("No such model data file", e.InnerException.Message);
+            // A fault the server sends is a data failure, not a communication one.
+            ServerDataException fault = Assert.Throws<ServerDataException>(() => DataStorageDataClient.DownloadFileWithPrivateProxy(StandIn.Token("alice"), "Hotel_backup/none.dat", Path.Combine(TestEnvironment.Root, "none.dat"), Server));
+            Assert.Contains("No such model data file", fault.InnerException.Message);
         }
     }
 }

@@ -42,6 +42,7 @@ namespace DataStorage.Tests
             Assert.True(DataStorageExceptionHandlerUtility.IsServiceCommunicationException(new TimeoutException()));
             Assert.True(DataStorageExceptionHandlerUtility.IsServiceCommunicationException(new FaultException("DataStorage.Local.CentralServerCommunicationFault: down")));
             Assert.False(DataStorageExceptionHandlerUtility.IsServiceCommunicationException(new InvalidOperationException()));
+            Assert.False(DataStorageExceptionHandlerUtility.IsServiceCommunicationException(Fault<DataStorageModelMissingFault>()));
             Exception inner = new InvalidOperationException("bad data");
             Assert.Same(inner, Assert.Throws<ServerDataException>(() => DataStorageExceptionHandlerUtility.HandleServiceDataException(inner)).InnerException);
         }
