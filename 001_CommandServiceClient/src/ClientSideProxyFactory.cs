@@ -33,9 +33,10 @@ namespace CommandServiceClient
             // channel when CreateChannel is called.
             Factory = new ChannelFactory<T>(GetBinding(endpoint));
 
-            // Only the non-streaming central permissions endpoint lifts the object-graph item
-            // limit, since it can return large object graphs without streaming.
-            if (endpoint == ProxyEndpoint.NonStreamingPermissionsCentral)
+            // The non-streaming permissions endpoints, central and via the local server, share one
+            // factory and lift the object-graph item limit, since they can return large object
+            // graphs without streaming.
+            if (endpoint == ProxyEndpoint.NonStreamingPermissionsCentral || endpoint == ProxyEndpoint.NonStreamingPermissionsViaLocal)
             {
                 // Get all the operation descriptions in the contract.
                 foreach (OperationDescription op in Factory.Endpoint.Contract.Operations)
@@ -80,8 +81,8 @@ namespace CommandServiceClient
         public static T GetChannel(ProxyEndpoint endpoint, EndpointAddress address, Uri uri)
         {
             // Factories are reused by binding name, not by endpoint. For example,
-            // StreamingDataCentral and Upload share one TCP streaming factory, and only the first
-            // endpoint's constructor-time tweaks apply to it.
+            // StreamingDataCentral and Upload share one TCP streaming factory, and the
+            // constructor-time tweaks are the same for every endpoint of a binding name.
             string bindingName = GetBindingName(endpoint);
 
             foreach (ClientSideProxyFactory<T> factory in ProxyFactories)
@@ -92,9 +93,8 @@ namespace CommandServiceClient
                 }
             }
 
-            // Matches the creation-time setup only because one endpoint per binding name gets
-            // special setup. Giving another endpoint on a shared binding its own setup would make
-            // results depend on which endpoint asked first.
+            // The creation-time setup is given to all endpoints of a binding name alike, so it does
+            // not depend on which endpoint asked first.
             ClientSideProxyFactory<T> newFactory = new ClientSideProxyFactory<T>(endpoint);
             ProxyFactories.Add(newFactory);
             return newFactory.CreateChannel(address, uri);
