@@ -154,8 +154,8 @@ namespace CommandServiceClient
                     if (newLocalServer != Resources.STR_NONE)
                     {
                         RevitLocalServer = newLocalServer;
-                        // When the new server is not alive, the central name is cleared so a stale
-                        // central server is not kept.
+                        // When the new server is not alive, or a check below throws, the central
+                        // name is cleared so a stale central server is not kept.
                         if (DataStorageDataClient.IsServiceAlive(sessionToken, RevitLocalServer))
                         {
                             DataStorageLocalClient.GetCentralServerName(RevitLocalServer, true, out RevitCentralServer);
@@ -174,6 +174,7 @@ namespace CommandServiceClient
             }
             catch (System.Exception e)
             {
+                RevitCentralServer = string.Empty;
                 handleException(e);
                 return false;
             }
