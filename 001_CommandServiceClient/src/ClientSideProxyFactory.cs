@@ -17,7 +17,7 @@ namespace CommandServiceClient
     {
         /// <summary>
         /// One factory per binding name, shared by every caller of a given contract T. The list is
-        /// a static List with no locking, so concurrent first calls can add duplicate factories.
+        /// a static List that GetChannel locks, so concurrent first calls add one factory.
         /// </summary>
         private static List<ClientSideProxyFactory<T>> m_proxyFactories = new List<ClientSideProxyFactory<T>>();
         private ChannelFactory<T> m_factory;
@@ -85,19 +85,22 @@ namespace CommandServiceClient
             // constructor-time tweaks are the same for every endpoint of a binding name.
             string bindingName = GetBindingName(endpoint);
 
-            foreach (ClientSideProxyFactory<T> factory in ProxyFactories)
+            lock (m_proxyFactories)
             {
-                if (factory.IsMatchingFactory(bindingName))
+                foreach (ClientSideProxyFactory<T> factory in ProxyFactories)
                 {
-                    return factory.CreateChannel(address, uri);
+                    if (factory.IsMatchingFactory(bindingName))
+                    {
+                        return factory.CreateChannel(address, uri);
+                    }
                 }
-            }
 
-            // The creation-time setup is given to all endpoints of a binding name alike, so it does
-            // not depend on which endpoint asked first.
-            ClientSideProxyFactory<T> newFactory = new ClientSideProxyFactory<T>(endpoint);
-            ProxyFactories.Add(newFactory);
-            return newFactory.CreateChannel(address, uri);
+                // The creation-time setup is given to all endpoints of a binding name alike, so it
+                // does not depend on which endpoint asked first.
+                ClientSideProxyFactory<T> newFactory = new ClientSideProxyFactory<T>(endpoint);
+                ProxyFactories.Add(newFactory);
+                return newFactory.CreateChannel(address, uri);
+            }
         }
 
         /// <summary>

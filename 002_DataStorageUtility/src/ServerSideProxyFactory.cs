@@ -13,7 +13,7 @@ namespace DataStorageUtility
   public class ServerSideProxyFactory<T>
   {
     /// <summary>
-    /// Static and unsynchronized; it is shared by all callers of the same T.
+    /// Static and shared by all callers of the same T; GetChannel locks it.
     /// </summary>
     static List<ServerSideProxyFactory<T>> m_proxyFactories = new List<ServerSideProxyFactory<T>>();
     ChannelFactory<T> m_factory;
@@ -36,14 +36,17 @@ namespace DataStorageUtility
     /// </summary>
     public static T GetChannel(MessageHeaders headers)
     {
-      foreach (ServerSideProxyFactory<T> proxyFactory in ProxyFactories)
+      lock (m_proxyFactories)
       {
-        if (proxyFactory.IsMatchingFactory(headers))
-          return proxyFactory.CreateChannel(headers.To);
+        foreach (ServerSideProxyFactory<T> proxyFactory in ProxyFactories)
+        {
+          if (proxyFactory.IsMatchingFactory(headers))
+            return proxyFactory.CreateChannel(headers.To);
+        }
+        ServerSideProxyFactory<T> newProxyFactory = new ServerSideProxyFactory<T>(headers);
+        ProxyFactories.Add(newProxyFactory);
+        return newProxyFactory.CreateChannel(headers.To);
       }
-      ServerSideProxyFactory<T> newProxyFactory = new ServerSideProxyFactory<T>(headers);
-      ProxyFactories.Add(newProxyFactory);
-      return newProxyFactory.CreateChannel(headers.To);
     }
 
     public static bool IsPermissionsCall(string actionHeader)
