@@ -253,11 +253,10 @@ namespace DataStorageUtility {
             string strPath = DataStorageUtils.getModelDataPathUsingModelPath(sessionToken.ModelPath);
             string strUserModelDataPath = UserModelDataPath(strModelPath, (string)sessionToken.UserName);
             DataStorageUtils.LogMessage("Beginning to CommitData to location:"+strPath);
-            // This call runs before the existence check below and throws if the staging folder is
-            // missing. The list is taken before the move, so it holds the staging paths, not the
-            // destination paths.
-            listOfFiles = Directory.GetFiles(strUserModelDataPath);
             if (Directory.Exists(strUserModelDataPath)) {
+                // The list is taken before the move, so it holds the staging paths, not the
+                // destination paths; it stays null when there is no staging folder.
+                listOfFiles = Directory.GetFiles(strUserModelDataPath);
                 foreach (string file in Directory.GetFiles(strUserModelDataPath)) {
                     // A file of the same name in the model data folder is deleted first because
                     // File.Move throws when the target exists. The delete and move are separate

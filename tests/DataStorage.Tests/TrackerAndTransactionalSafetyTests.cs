@@ -65,6 +65,10 @@ namespace DataStorage.Tests
             string model = "Central" + Guid.NewGuid().ToString("N") + ".rvt";
             ServiceModelSessionToken token = Token(model, "alice");
             string userData = TransactionalSafety.UserModelDataPath(token);
+            string[] committed;
+            // Without a user data folder there is nothing to commit.
+            TransactionalSafety.CommitData(token, new VersionNumber(1), false, "create", out committed);
+            Assert.Null(committed);
 
             TransactionalSafety.CreateDataFolder(new SaveRequestMessage { SessionToken = token, FirstPassForCreateNewCentral = true });
             SaveRequestMessage secondPass = new SaveRequestMessage { SessionToken = token, FirstPassForCreateNewCentral = false };
@@ -78,7 +82,6 @@ namespace DataStorage.Tests
             string modelData = DataStorageUtils.getModelDataPathUsingModelPath(model);
             Directory.CreateDirectory(modelData);
             File.WriteAllText(Path.Combine(modelData, "global.1.dat"), "old");
-            string[] committed;
             TransactionalSafety.CommitData(token, new VersionNumber(1), false, "create", out committed);
             Assert.Equal(new[] { Path.Combine(userData, "global.1.dat") }, committed);
             Assert.Equal("uploaded", File.ReadAllText(Path.Combine(modelData, "global.1.dat")));
