@@ -8,6 +8,7 @@ using CommandServiceClient.Exceptions;
 using DataStorage.Data;
 using DataStorageServer;
 using DataStorageUtility.ModelStorage;
+using DataStorageUtility.OleFile;
 using Xunit;
 
 namespace DataStorage.Tests
@@ -141,6 +142,27 @@ namespace DataStorage.Tests
             Assert.False(RvtFile.GenerateRvtFileFromModelFolder(streams, new Dictionary<int, string>(), DataFormatVersion.DataFormat_03, destination));
             Assert.False(RvtFile.GenerateRvtFileFromModelFolder(streams, elements, DataFormatVersion.DataFormat_03, ""));
             Assert.False(Directory.Exists(Path.GetDirectoryName(destination)));
+        }
+
+        [Fact]
+        public void ARootStorageIsCreatedFromABareFileName()
+        {
+            string current = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(TestEnvironment.NewFolder("ole"));
+            try
+            {
+                using (OleRootStorage storage = new OleRootStorage())
+                {
+                    if (OperatingSystem.IsWindows())
+                        Assert.True(storage.Create("Bare.rvt"));
+                    else
+                        Assert.Throws<System.Runtime.InteropServices.MarshalDirectiveException>(() => storage.Create("Bare.rvt"));
+                }
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(current);
+            }
         }
     }
 }

@@ -76,7 +76,7 @@ namespace DataStorageUtility.OleFile
 
         /// <summary>
         /// A sub-storage already open under the same name is returned as is, whatever mode is
-        /// requested.
+        /// requested; one that was disposed is opened again.
         /// </summary>
         public OleStorage OpenSubStorage(string storageName, StorageMode grfMode)
         {
@@ -114,7 +114,7 @@ namespace DataStorageUtility.OleFile
         {
             foreach (OleStorage subStorage in mSubStorages)
             {
-                if (storageName == subStorage.mStorageName)
+                if (storageName == subStorage.mStorageName && subStorage.mCOMStorage != null)
                     return subStorage;
             }
             return null;
@@ -285,10 +285,11 @@ namespace DataStorageUtility.OleFile
         {
             Dispose(true); // release COM resource
 
-            // ensure the directory existing.
-            if (!System.IO.Directory.Exists(System.IO.Path.GetDirectoryName(filePath)))
+            // ensure the directory existing; a bare file name has none to create.
+            string directory = System.IO.Path.GetDirectoryName(filePath);
+            if (!string.IsNullOrEmpty(directory) && !System.IO.Directory.Exists(directory))
             {
-                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(filePath));
+                System.IO.Directory.CreateDirectory(directory);
             }
 
             mStoragePath = filePath;

@@ -43,7 +43,7 @@ namespace DataStorageUtility.OleFile
             return false;
          }
 
-         using (FileStream fileStm = new FileStream(filePath, FileMode.Open))
+         using (FileStream fileStm = new FileStream(filePath, FileMode.Open, FileAccess.Read))
          {
             long fileSize = fileStm.Length;
             byte[] bytes = new byte[BlockSize];
@@ -78,16 +78,15 @@ namespace DataStorageUtility.OleFile
          FileStream fs = null;
          try
          {
-            // OpenOrCreate does not truncate, so exporting into a longer existing file leaves its
-            // old tail bytes after the copied data.
-            fs = new FileStream(filePath, FileMode.OpenOrCreate);
+            fs = new FileStream(filePath, FileMode.Create);
             // copy data
             System.Runtime.InteropServices.ComTypes.STATSTG stat;
             mCOMStream.Stat(out stat, 0);
             int n = 0;
             IntPtr bytesReadPtr = new IntPtr(&n);
-            // The stream's full size from Stat bounds the copy, regardless of the current seek
-            // position.
+            // The copy starts at the beginning of the stream (STREAM_SEEK_SET), whatever the
+            // current seek position, and the stream's full size from Stat bounds it.
+            mCOMStream.Seek(0, 0, IntPtr.Zero);
             long leftSize = stat.cbSize;
             byte[] bytes = new byte[BlockSize];
             // copy data
