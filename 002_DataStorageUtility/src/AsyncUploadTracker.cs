@@ -193,6 +193,10 @@ namespace DataStorageUtility
        {
           // Opened read-only. Returns null when the file is missing instead of throwing.
           mFileStream = DataStorageUtils.openFileWithRetry(mTrackerFilePath, true);
+          if (mFileStream == null)
+          {
+             throw new IOException("Unable to read the tracker file for model: " + Path.GetDirectoryName(mTrackerFilePath));
+          }
           return ReadAll();
        }
        catch (FileNotFoundException)
@@ -236,6 +240,10 @@ namespace DataStorageUtility
           // still lists them.
           string exceptionMsg = sExceptionDelimiter + "Exception during asycn upload for file: " + fileName;
           mFileStream = DataStorageUtils.openFileWithRetry(mTrackerFilePath, false);
+          if (mFileStream == null)
+          {
+             throw new IOException("Unable to log exception in the tracker file for model: " + Path.GetDirectoryName(mTrackerFilePath) + " file: " + fileName);
+          }
           mWriter = new StreamWriter(mFileStream);
           mWriter.BaseStream.Seek(0, SeekOrigin.End);
           mWriter.WriteLine(exceptionMsg);

@@ -102,6 +102,19 @@ namespace Castle.Services.Logging.Log4netIntegration
     }
 
     /// <summary>
+    /// log4net's global context properties, shared by every thread; layouts read them as
+    /// %property{Name}.
+    /// </summary>
+    public class GlobalContextProperties : IContextProperties
+    {
+        public object this[string key]
+        {
+            get { return GlobalContext.Properties[key]; }
+            set { GlobalContext.Properties[key] = value; }
+        }
+    }
+
+    /// <summary>
     /// log4net's thread context properties, which layouts read as %property{Name}.
     /// </summary>
     public class ThreadContextProperties : IContextProperties

@@ -116,7 +116,7 @@ namespace DataStorageUtility.Logging
       }
 
       // add the key/value to the shared process logging context properties
-      Castle.Services.Logging.Log4netIntegration.ThreadContextProperties properties = new Castle.Services.Logging.Log4netIntegration.ThreadContextProperties();
+      Castle.Services.Logging.Log4netIntegration.GlobalContextProperties properties = new Castle.Services.Logging.Log4netIntegration.GlobalContextProperties();
       // Sets a shared log4net context property that layouts can refer to as ProcessLocation.
       properties["ProcessLocation"] = processLocation;
     }
