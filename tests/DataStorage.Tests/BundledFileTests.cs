@@ -35,8 +35,8 @@ namespace DataStorage.Tests
         }
 
         /// <summary>
-        /// Creates the bundled file of the model at the destination, and gives what the stand-in
-        /// printed meanwhile (one line a download).
+        /// Creates the bundled file of each model at its destination, all at once on threads of
+        /// their own, and gives what the stand-in printed meanwhile (one line a download).
         /// </summary>
         private string[] CreateBundledFiles(params (string Model, string Destination)[] files)
         {
