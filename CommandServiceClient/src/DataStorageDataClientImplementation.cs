@@ -195,8 +195,8 @@ namespace CommandServiceClient
                     int bytesRead = 0;
                     do
                     {
-                        const int chunckSize = 16 * 1024;
-                        byte[] buffer = new byte[chunckSize];
+                        const int chunkSize = 16 * 1024;
+                        byte[] buffer = new byte[chunkSize];
                         bytesRead = reply.Stream.Read(buffer, 0, buffer.Length);
                         if (bytesRead > 0)
                         {

@@ -82,7 +82,7 @@ namespace CommandServiceClient
             //number of tries to get model lock
             int numTries = 5;
             //the try we are currently attempting
-            int curntTry = 0;
+            int currentTry = 0;
 
             //7th bit - IgnoreLink
             //1st bit - Reacquire
@@ -97,7 +97,7 @@ namespace CommandServiceClient
             {
                 // No sleep happens before the first attempt; each later attempt waits 10 seconds
                 // first.
-                if (curntTry > 0)
+                if (currentTry > 0)
                     System.Threading.Thread.Sleep(10000);
                 try
                 {
@@ -110,7 +110,7 @@ namespace CommandServiceClient
                     // An exception is swallowed and retried only while the last known status is
                     // Busy and attempts remain. An exception on the very first call still sees
                     // NotSet, so it always rethrows.
-                    if (curntTry == (numTries - 1) ||  retVal != LockStatus.Busy)
+                    if (currentTry == (numTries - 1) ||  retVal != LockStatus.Busy)
                     {
                         DataStorageClientUtils.LogMessage("Failed to lock data for: " + strCentralModelPath + " using user name: " + strUserName + " and local server: " + strLocalServerName);
                         throw;
@@ -121,7 +121,7 @@ namespace CommandServiceClient
                 // Busy is worth waiting out.
                 if (retVal != LockStatus.Busy)
                     break;
-            } while (++curntTry < numTries);
+            } while (++currentTry < numTries);
 
             // Both Success and LockedLocal count as holding the lock. Any other status is logged
             // here and returned without an exception, so the caller has to check the value.
@@ -149,7 +149,7 @@ namespace CommandServiceClient
             //number of tries to get model lock
             int numTries = 5;
             //the try we are currently attempting
-            int curntTry = 0;
+            int currentTry = 0;
 
             // Every lock and unlock call builds a fresh token with a new GUID; the unlock token is
             // not the same instance as the one used to lock.
@@ -157,7 +157,7 @@ namespace CommandServiceClient
 
             do
             {
-                if (curntTry > 0)
+                if (currentTry > 0)
                     System.Threading.Thread.Sleep(10000);
                 try
                 {
@@ -175,7 +175,7 @@ namespace CommandServiceClient
                 // exception.
                 if (retVal == LockStatus.Unlocked)
                     break;
-            } while (++curntTry < numTries);
+            } while (++currentTry < numTries);
 
             if (retVal != LockStatus.Unlocked)
             {
@@ -209,18 +209,18 @@ namespace CommandServiceClient
             Mutex modelLock = null;
 
             //create the backup folder name
-            string backFolderPath = string.Empty;
+            string backupFolderPath = string.Empty;
 
             try
             {
                 if (!string.IsNullOrEmpty(strDestinationPath))
                 {
-                    // With a destination of C:\Out\MyFile.rvt, backFolderPath becomes
+                    // With a destination of C:\Out\MyFile.rvt, backupFolderPath becomes
                     // C:\Out\MyFile_backup.
-                    string backupFoldName = Path.GetFileNameWithoutExtension(strDestinationPath) + backupFolderSuffix; // do not localization
+                    string backupFolderName = Path.GetFileNameWithoutExtension(strDestinationPath) + backupFolderSuffix; // do not localization
 
                     //path to  ../PathTo/MyFile_backup
-                    backFolderPath = Path.Combine(Path.GetDirectoryName(strDestinationPath), backupFoldName);
+                    backupFolderPath = Path.Combine(Path.GetDirectoryName(strDestinationPath), backupFolderName);
                 }
 
                 //bail if the destination file exists and we were not asked to overwrite it
@@ -344,9 +344,9 @@ namespace CommandServiceClient
                                 {
                                     // The backup folder next to the destination is deleted only
                                     // when the bundled file was created; on failure it stays.
-                                    if (System.IO.Directory.Exists(backFolderPath))
+                                    if (System.IO.Directory.Exists(backupFolderPath))
                                     {
-                                        DataStorageUtils.dumpFolder(backFolderPath, false);
+                                        DataStorageUtils.dumpFolder(backupFolderPath, false);
                                     }
                                 }
                             }

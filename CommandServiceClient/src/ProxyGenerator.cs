@@ -50,15 +50,15 @@ namespace CommandServiceClient
         /// USE THIS CALL IF YOU WANT TO BUILD A PROXY OBJECT AGAINST A DIFFERNT LOCAL SERVER THAN CURRENTLY RUNNING
         /// Generates a proxy for interacting with services that operate on the data storage local server.
         /// </summary>
-        /// <param name="endoint">The endpoint you want to target when you generate the proxy.</param>
+        /// <param name="endpoint">The endpoint you want to target when you generate the proxy.</param>
         /// <param name="localServer">The name of the local server to which to connect. E.g. "myLocalServer.myDomain.example" OR
         /// an IP v6.0 address.</param>
         /// <returns>The proxy object representing a connection to a service running on the data storage local server.</returns>
-        public static T Proxy(ProxyEndpoint endoint, string localServer)
+        public static T Proxy(ProxyEndpoint endpoint, string localServer)
         {
             // A null central server means it is looked up from the local server only when the
             // endpoint needs one.
-            return Proxy(endoint, localServer, null);
+            return Proxy(endpoint, localServer, null);
         }
 
         /// <summary>

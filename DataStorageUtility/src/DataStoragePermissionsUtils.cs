@@ -28,14 +28,14 @@ namespace DataStorageUtility
         public string WorksetPermissionPath { get; private set; }
         public string PermissionsTransactionPath { get; private set; }
 
-        public DataStoragePermissionsUtils(string strModelPath, PermissionSourceMedia permStorgeMedia)
+        public DataStoragePermissionsUtils(string strModelPath, PermissionSourceMedia permStorageMedia)
         {
             ModelPath = strModelPath;
             // All permission paths below are built from this folder, so it must be set before the
             // switch.
             ModelPermissionsStoragePath = DataStorageUtils.getModelPermissionsPathUsingModelPath(strModelPath);
 
-            switch (permStorgeMedia)
+            switch (permStorageMedia)
             {
                 case PermissionSourceMedia.SQLiteDbSource:
                     {

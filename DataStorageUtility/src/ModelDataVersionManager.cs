@@ -204,12 +204,12 @@ namespace DataStorageUtility
 
             // Also removes the newest file of any empty element stream, except the
             // highest-numbered stream, which is always kept.
-            foreach (int strEleStreamNum in mElementStreamLatestVersionDict.Keys)
+            foreach (int elemStreamNum in mElementStreamLatestVersionDict.Keys)
             {
-                if (mElementStreamLatestVersionDict[strEleStreamNum].ElementCount <= 0 &&
-                    strEleStreamNum != mLatestElementStreamNum)
+                if (mElementStreamLatestVersionDict[elemStreamNum].ElementCount <= 0 &&
+                    elemStreamNum != mLatestElementStreamNum)
                 {
-                    string elemStreamFileName = mElementStreamLatestVersionDict[strEleStreamNum].StreamFileName;
+                    string elemStreamFileName = mElementStreamLatestVersionDict[elemStreamNum].StreamFileName;
                     string fullPath = Path.Combine(mModelDataPath, elemStreamFileName);
                     File.Delete(fullPath);
                 }
@@ -243,14 +243,14 @@ namespace DataStorageUtility
                     Path.Combine(mModelDataPath, mNonElementStreamLatestVersionDict[nonElemStreamName].StreamFileName));
             }
 
-            foreach (int strEleStreamNum in mElementStreamLatestVersionDict.Keys)
+            foreach (int elemStreamNum in mElementStreamLatestVersionDict.Keys)
             {
                 // Make sure the latest RWS is included, even if no elements exist
-                if (mElementStreamLatestVersionDict[strEleStreamNum].ElementCount > 0 || strEleStreamNum == mLatestElementStreamNum)
+                if (mElementStreamLatestVersionDict[elemStreamNum].ElementCount > 0 || elemStreamNum == mLatestElementStreamNum)
                 {
                     elemStreamFiles.Add(
-                        strEleStreamNum,
-                        Path.Combine(mModelDataPath, mElementStreamLatestVersionDict[strEleStreamNum].StreamFileName));
+                        elemStreamNum,
+                        Path.Combine(mModelDataPath, mElementStreamLatestVersionDict[elemStreamNum].StreamFileName));
                 }
             }
 

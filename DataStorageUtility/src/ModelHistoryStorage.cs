@@ -164,7 +164,7 @@ namespace DataStorageUtility
                     File.Delete(strModelDatabasePath);
                 }
                 DataStorageUtils.LogMessage(e);
-                throw new DataDtorageModelDatabaseException(strModelDatabasePath, e);
+                throw new DataStorageModelDatabaseException(strModelDatabasePath, e);
             }
             finally
             {
@@ -299,7 +299,7 @@ namespace DataStorageUtility
                         if (rowsAffected != 1)
                         {
                             DataStorageUtils.LogMessage(rowsAffected.ToString() + " rows affected while inserting a new record in ModelHistory table");
-                            throw new DataDtorageModelDatabaseException("InsertNewRecord() in ModelHistoryStorage");
+                            throw new DataStorageModelDatabaseException("InsertNewRecord() in ModelHistoryStorage");
                         }
                     }
 
@@ -312,7 +312,7 @@ namespace DataStorageUtility
         /// <summary>
         /// An older database without the size columns makes the insert fail with "has no column
         /// named"; the columns are then added and the insert tried once more. Other SQLite errors
-        /// are logged and rethrown as DataDtorageModelDatabaseException.
+        /// are logged and rethrown as DataStorageModelDatabaseException.
         /// </summary>
         void insertNewRecord(string userName, string time, string[] listOfFiles, string comment, int majorVersion, int minorVersion, long modelSize, long supportSize)
         {
@@ -336,11 +336,11 @@ namespace DataStorageUtility
                     catch (SQLiteException e2)
                     {
                         DataStorageUtils.LogMessage(e2);
-                        throw new DataDtorageModelDatabaseException("InsertNewRecord() in ModelHistoryStorage");
+                        throw new DataStorageModelDatabaseException("InsertNewRecord() in ModelHistoryStorage");
                     }
                 }
                 DataStorageUtils.LogMessage(e);
-                throw new DataDtorageModelDatabaseException("InsertNewRecord() in ModelHistoryStorage");
+                throw new DataStorageModelDatabaseException("InsertNewRecord() in ModelHistoryStorage");
             }
         }
         #endregion
@@ -381,17 +381,17 @@ namespace DataStorageUtility
             catch (SQLiteException e)
             {
                 DataStorageUtils.LogMessage(e);
-                throw new DataDtorageModelDatabaseException(versionNumber.ToString(), e);
+                throw new DataStorageModelDatabaseException(versionNumber.ToString(), e);
             }
             if (rows == 1)
             {
                 if (!string.IsNullOrEmpty(strListOfFiles))
                 {
-                    char[] delimeter = { '|' };
+                    char[] delimiter = { '|' };
 
                     // Empty entries are dropped, so the trailing "|" written on insert gives no
                     // empty name.
-                    return strListOfFiles.Split(delimeter, StringSplitOptions.RemoveEmptyEntries);
+                    return strListOfFiles.Split(delimiter, StringSplitOptions.RemoveEmptyEntries);
                 }
             }
             else if (rows == 0)
@@ -401,7 +401,7 @@ namespace DataStorageUtility
             else
             {
                 DataStorageUtils.LogMessage(rows.ToString() + " rows found while trying to get listOfFiles for versionNumber: " + versionNumber.ToString());
-                throw new DataDtorageModelDatabaseException(versionNumber.ToString());
+                throw new DataStorageModelDatabaseException(versionNumber.ToString());
             }
             return null;
         }
@@ -431,7 +431,7 @@ namespace DataStorageUtility
                         if (records.Items.Count > 1)
                         {
                             DataStorageUtils.LogMessage(records.Items.Count.ToString() + " rows found while trying to read complete record for versionNumber: " + versionNumber.ToString());                            
-                            throw new DataDtorageModelDatabaseException(versionNumber.ToString());
+                            throw new DataStorageModelDatabaseException(versionNumber.ToString());
                         }
 
                         return records.Items[0];
@@ -442,7 +442,7 @@ namespace DataStorageUtility
             catch (SQLiteException e)
             {
                 DataStorageUtils.LogMessage(e);
-                throw new DataDtorageModelDatabaseException(versionNumber.ToString(), e);
+                throw new DataStorageModelDatabaseException(versionNumber.ToString(), e);
             }
         }
 
@@ -467,7 +467,7 @@ namespace DataStorageUtility
             catch (SQLiteException e)
             {
                 DataStorageUtils.LogMessage(e);
-                throw new DataDtorageModelDatabaseException("Read all records failed.", e);
+                throw new DataStorageModelDatabaseException("Read all records failed.", e);
             }
         }
 
@@ -490,7 +490,7 @@ namespace DataStorageUtility
             catch (SQLiteException e)
             {
                 DataStorageUtils.LogMessage(e);
-                throw new DataDtorageModelDatabaseException("Read last record failed.", e);
+                throw new DataStorageModelDatabaseException("Read last record failed.", e);
             }
         }
 
@@ -586,7 +586,7 @@ namespace DataStorageUtility
             catch (SQLiteException e)
             {
                 DataStorageUtils.LogMessage(e);
-                throw new DataDtorageModelDatabaseException("", e);
+                throw new DataStorageModelDatabaseException("", e);
             }
 
             // ok, so this is where we'll actually be adding columns, and needs to occur in a transaction
@@ -646,7 +646,7 @@ namespace DataStorageUtility
                 catch (SQLiteException e)
                 {
                     DataStorageUtils.LogMessage(e);
-                    throw new DataDtorageModelDatabaseException("", e);
+                    throw new DataStorageModelDatabaseException("", e);
                 }
             }
 

@@ -307,14 +307,14 @@ namespace DataStorageUtility
 
     public static DataFormatVersion DataFormatVersionFromModelStoragePath(string strModelStoragePath)
     {
-      ModelIdentificationFile modelIdenfiticationFile = new ModelIdentificationFile(DataStorageUtils.getModelIdentificationFilePathUsingModelStoragePath(strModelStoragePath));
-      return modelIdenfiticationFile.getDataFormatVersion();
+      ModelIdentificationFile modelIdentificationFile = new ModelIdentificationFile(DataStorageUtils.getModelIdentificationFilePathUsingModelStoragePath(strModelStoragePath));
+      return modelIdentificationFile.getDataFormatVersion();
     }
 
     public static PermissionsFormatVersion PermissionsFormatVersionFromModelStoragePath(string strModelStoragePath)
     {
-      ModelIdentificationFile modelIdenfiticationFile = new ModelIdentificationFile(DataStorageUtils.getModelIdentificationFilePathUsingModelStoragePath(strModelStoragePath));
-      return modelIdenfiticationFile.getPermissionsFormatVersion();
+      ModelIdentificationFile modelIdentificationFile = new ModelIdentificationFile(DataStorageUtils.getModelIdentificationFilePathUsingModelStoragePath(strModelStoragePath));
+      return modelIdentificationFile.getPermissionsFormatVersion();
     }
 
     /// <summary>

@@ -70,14 +70,14 @@ namespace DataStorageUtility {
         /// is in effect.
         /// </summary>
         /// <param name="token"></param>
-        /// <param name="permissionFilePathInModelStoreage"></param>
+        /// <param name="permissionFilePathInModelStorage"></param>
         /// <returns></returns>
-        public static string PermissionFilePathInUsersTransactionalStore(ServiceModelSessionToken token, string permissionFilePathInModelStoreage) {
+        public static string PermissionFilePathInUsersTransactionalStore(ServiceModelSessionToken token, string permissionFilePathInModelStorage) {
             if (!ServerDebugMode.IsTransactionalSafetyEnabled()) { 
-                return (permissionFilePathInModelStoreage);
+                return (permissionFilePathInModelStorage);
             }
             string permissionUserFolderPath = UserModelPermissionsPath(token);
-            string permissionFileName = Path.GetFileName(permissionFilePathInModelStoreage);
+            string permissionFileName = Path.GetFileName(permissionFilePathInModelStorage);
             return ( Path.Combine(permissionUserFolderPath, permissionFileName));
         }
 

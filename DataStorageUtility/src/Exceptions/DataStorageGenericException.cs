@@ -39,26 +39,26 @@ namespace DataStorageUtility.Exceptions
     /// <summary>
     /// Default application database specific exception.
     /// </summary>
-    public class DataDtorageModelDatabaseException : DataStorageException
+    public class DataStorageModelDatabaseException : DataStorageException
     {
-        public DataDtorageModelDatabaseException(string errMsg, Exception innerException)
+        public DataStorageModelDatabaseException(string errMsg, Exception innerException)
             : base(errMsg, innerException)
         {
         }
 
-        public DataDtorageModelDatabaseException(string errMsg)
+        public DataStorageModelDatabaseException(string errMsg)
             : this(errMsg, null)
         {
         }
 
-        public DataDtorageModelDatabaseException()
+        public DataStorageModelDatabaseException()
             : base()
         {
         }
         /// <summary>
         /// Needed for the exception to be rebuilt after serialization.
         /// </summary>
-        protected DataDtorageModelDatabaseException(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
+        protected DataStorageModelDatabaseException(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
             : base(info, context)
         {
         }   // Serialization ctor

@@ -48,8 +48,8 @@ namespace DataStorageUtility.Logging
                 sLogger.InfoFormat("BlockStart: {0}", msg);
             }
         }
-        public BlockTimer(MethodBase methodBse)
-                :this (string.Format("{0}.{1}", methodBse.DeclaringType.FullName, methodBse.Name))
+        public BlockTimer(MethodBase methodBase)
+                :this (string.Format("{0}.{1}", methodBase.DeclaringType.FullName, methodBase.Name))
         { }
 
         #region Implementation of IDisposable

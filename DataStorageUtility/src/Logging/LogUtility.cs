@@ -22,8 +22,8 @@ namespace DataStorageUtility.Logging
       sConfigFileName = configFileName;
       setProcessLocationProperty();
 
-      Castle.Services.Logging.Log4netIntegration.ExtendedLog4netFactory sLogFactory = new Castle.Services.Logging.Log4netIntegration.ExtendedLog4netFactory(sConfigFileName);
-      sLogger = sLogFactory.Create(sLoggerName);
+      Castle.Services.Logging.Log4netIntegration.ExtendedLog4netFactory logFactory = new Castle.Services.Logging.Log4netIntegration.ExtendedLog4netFactory(sConfigFileName);
+      sLogger = logFactory.Create(sLoggerName);
       // The "debug" flag follows the Info level, so logComment writes whenever Info is enabled for
       // this logger.
       sDebugEnabled = sLogger.IsInfoEnabled;

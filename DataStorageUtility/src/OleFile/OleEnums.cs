@@ -3,7 +3,7 @@ namespace DataStorageUtility.OleFile
    /// <summary>
    /// HRESULT values returned by COM structured storage calls, compared as unsigned 32-bit codes.
    /// </summary>
-   public enum ComEorrCodes : uint
+   public enum ComErrorCodes : uint
    {
       STG_E_ACCESSDENIED = 0x80030005,
       STG_E_FILEALREADYEXISTS = 0x80030050,

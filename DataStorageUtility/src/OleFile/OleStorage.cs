@@ -84,7 +84,7 @@ namespace DataStorageUtility.OleFile
             if (subStorage != null)
                 return subStorage;
 
-            IStorage iStoarge = null;
+            IStorage iStorage = null;
             try
             {
                 // Throws NullReferenceException if the storage has been disposed, since COMStorage
@@ -95,17 +95,17 @@ namespace DataStorageUtility.OleFile
                             (uint)grfMode,
                             IntPtr.Zero,
                             0,
-                            out iStoarge);
+                            out iStorage);
             }
             catch (COMException ex)
             {
                 throw new Exceptions.OleCOMException(storageName, ex);
             }
-            if (iStoarge == null)
+            if (iStorage == null)
                 subStorage = null;
             else
             {
-                subStorage = new OleStorage(iStoarge, storageName);
+                subStorage = new OleStorage(iStorage, storageName);
                 mSubStorages.Add(subStorage);
             }
             return subStorage;
@@ -296,15 +296,15 @@ namespace DataStorageUtility.OleFile
             object iStorage;
             // A copy of the IID is made because the native call takes it by ref.
             Guid iid_IStorage = new Guid(IID_IStorage.ToByteArray());
-            uint erroCode = Win32APIs.StgCreateStorageEx(StoragePath,
+            uint errorCode = Win32APIs.StgCreateStorageEx(StoragePath,
                             (int)grfMode,
                             (int)STGFMT.STGFMT_DOCFILE,
                             0, IntPtr.Zero, IntPtr.Zero, ref iid_IStorage, out iStorage);
             // Any non-S_OK result throws, so the false returns below cover only a null or
             // non-IStorage object.
-            if (erroCode != Win32APIs.S_OK)
+            if (errorCode != Win32APIs.S_OK)
             {
-                throw new DataStorageUtility.Exceptions.OleCOMException(filePath, new System.Runtime.InteropServices.COMException("Failed to create ole file.", (int)erroCode));
+                throw new DataStorageUtility.Exceptions.OleCOMException(filePath, new System.Runtime.InteropServices.COMException("Failed to create ole file.", (int)errorCode));
             }
 
             if (iStorage == null)
@@ -331,12 +331,12 @@ namespace DataStorageUtility.OleFile
             mStoragePath = filePath;
             object iStorage;
             Guid iid_IStorage = new Guid(IID_IStorage.ToByteArray());
-            uint erroCode = Win32APIs.StgOpenStorageEx(StoragePath,
+            uint errorCode = Win32APIs.StgOpenStorageEx(StoragePath,
                             grfMode, (int)STGFMT.STGFMT_DOCFILE,
                             0, IntPtr.Zero, IntPtr.Zero, ref iid_IStorage, out iStorage);
-            if (erroCode != Win32APIs.S_OK)
+            if (errorCode != Win32APIs.S_OK)
             {
-                throw new DataStorageUtility.Exceptions.OleCOMException(filePath, new System.Runtime.InteropServices.COMException("Failed to open ole file.", (int)erroCode));
+                throw new DataStorageUtility.Exceptions.OleCOMException(filePath, new System.Runtime.InteropServices.COMException("Failed to open ole file.", (int)errorCode));
             }
             if (iStorage == null)
             {
