@@ -399,10 +399,7 @@ namespace CommandServiceClient
                 request.sessionToken = sessionToken;
 
                 Retry.delIsModelLockedByAdminResponseMessageT<IsModelLockedByAdminMessage> dele = new Retry.delIsModelLockedByAdminResponseMessageT<IsModelLockedByAdminMessage>(DataStorageDataClientImplementation.IsModelLockedByAdmin);
-                IsModelLockedByAdminResponseMessage response = new IsModelLockedByAdminResponseMessage();
-                // The response created above is replaced by the retry result. Only this returned
-                // message supplies the two flags.
-                response = Retry.RetIsModelLockedByAdminResponseMessageOneParamI<IsModelLockedByAdminMessage>(dele, request);
+                IsModelLockedByAdminResponseMessage response = Retry.RetIsModelLockedByAdminResponseMessageOneParamI<IsModelLockedByAdminMessage>(dele, request);
 
                 isLockedForReadOnly = response.bLockedForReadOnly;
                 return response.bModelLockedByAdmin;

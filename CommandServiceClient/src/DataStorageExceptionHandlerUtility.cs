@@ -73,14 +73,12 @@ namespace CommandServiceClient
         static public void HandleServiceCommunicationException(Exception e)
         {
             // The wrapper gets an empty message; the real cause is only in the inner exception.
-            var commExceptn = new ServerCommunicationException(string.Empty, e);
-            throw commExceptn;
+            throw new ServerCommunicationException(string.Empty, e);
         }
 
         static public void HandleServiceDataException(Exception e)
         {
-            var dataExceptn = new ServerDataException(string.Empty, e);
-            throw dataExceptn;
+            throw new ServerDataException(string.Empty, e);
         }
 
         /// <summary>
@@ -235,8 +233,7 @@ namespace CommandServiceClient
         static internal void HandleModelMissingException(Exception e)
         {
             // The original fault is not attached, so its message and details are dropped.
-            var modlMissingExcptn = new ServerModelMissingException();
-            throw modlMissingExcptn;
+            throw new ServerModelMissingException();
         }
     }
 }

@@ -49,8 +49,7 @@ namespace CommandServiceClient
             string centralSrvrName = string.Empty;
             try
             {
-                Retry.delString svcCall = null;
-                svcCall = DataStorageLocalClientImplementation.GetCentralServerName;
+                Retry.delString svcCall = DataStorageLocalClientImplementation.GetCentralServerName;
                 // If the call throws, handleException always rethrows, so the empty default is
                 // returned only when the call succeeds.
                 centralSrvrName = Retry.RetStringNoParam(svcCall);
@@ -75,8 +74,7 @@ namespace CommandServiceClient
             centralServerName = string.Empty;
             try
             {
-                Retry.delBoolSTUiio<string, bool, string> svcCall = null;
-                svcCall = DataStorageLocalClientImplementation.GetCentralServerName;
+                Retry.delBoolSTUiio<string, bool, string> svcCall = DataStorageLocalClientImplementation.GetCentralServerName;
                 // centralServerName stays empty unless the service call sets it; the returned flag
                 // tells whether data is enabled.
                 dataEnabled = Retry.RetBoolThreeDiffParamIIO<string, bool, string>(svcCall, localServerName, needNameOfCentral, out centralServerName);

@@ -705,8 +705,6 @@ namespace CommandServiceClient
                 // every worker finishes or the first one fails.
                 foreach (DownloadThread peer in DownloadThreads) { peer.Worker.Start(); }
 
-                DownloadResult stateAscVal = DownloadResult.Pending;
-
                 bool downloadFailure = false;
                 int successCount = 0;
                 // The loop stops as soon as any worker reports Failure, without waiting for the
@@ -716,8 +714,7 @@ namespace CommandServiceClient
                     successCount = 0;
                     foreach (DownloadThread peer in DownloadThreads)
                     {
-                        stateAscVal = peer.Result;
-                        switch (stateAscVal)
+                        switch (peer.Result)
                         {
                             case DownloadResult.Success:
                                 successCount++;

@@ -65,9 +65,8 @@ namespace CommandServiceClient
         public void RetVoidThreeDiffParamIIO<S, T, U>(delVoidSTUiio<S, T, U> del,
             S s, T t, out U u)
         {
-            List<object> ret = new List<object>();
             u = default(U);
-            ret = WorkerMethodForRetrying(del, s, t, u);
+            List<object> ret = WorkerMethodForRetrying(del, s, t, u);
 
             // The cast throws if the callee left the slot null and U is a value type, or if the
             // slot holds a different type.
@@ -77,11 +76,10 @@ namespace CommandServiceClient
         public void RetVoidThreeDiffParamIIIIO<S, T, U>(delVoidSTTTUiiiio<S, T, U> del,
             S s, T t, T t2, T t3, out U u)
         {
-            List<object> ret = new List<object>();
             u = default(U);
             // The arguments s, t, t2, t3, u land at indexes 1 to 5 of the result list, so u is
             // read from index 5.
-            ret = WorkerMethodForRetrying(del, s, t, t2, t3, u);
+            List<object> ret = WorkerMethodForRetrying(del, s, t, t2, t3, u);
 
             u = (U)ret[5];
         }
@@ -135,10 +133,8 @@ namespace CommandServiceClient
         /// </summary>
         public bool RetBoolTwoDiffParamIO<S, T>(delBoolSTio<S, T> del, S s, out T t)
         {
-            List<object> ret = new List<object>();
             t = default(T);
-
-            ret = WorkerMethodForRetrying(del, s, t);
+            List<object> ret = WorkerMethodForRetrying(del, s, t);
 
             t = (T)ret[2];
 
@@ -148,10 +144,8 @@ namespace CommandServiceClient
         public delegate bool delBoolSTUiio<S, T, U>(S s, T t, out U u);
         public bool RetBoolThreeDiffParamIIO<S, T, U>(delBoolSTUiio<S, T, U> del, S s, T t, out U u)
         {
-            List<object> ret = new List<object>();
             u = default(U);
-
-            ret = WorkerMethodForRetrying(del, s, t, u);
+            List<object> ret = WorkerMethodForRetrying(del, s, t, u);
 
             u = (U)ret[3];
 
@@ -165,11 +159,9 @@ namespace CommandServiceClient
         /// </summary>
         public bool RetBoolThreeDiffParamIOO<S, T, U>(delBoolSTUioo<S, T, U> del, S s, out T t, out U u)
         {
-            List<object> ret = new List<object>();
             t = default(T);
             u = default(U);
-
-            ret = WorkerMethodForRetrying(del, s, t, u);
+            List<object> ret = WorkerMethodForRetrying(del, s, t, u);
 
             t = (T)ret[2];
             u = (U)ret[3];
@@ -184,11 +176,9 @@ namespace CommandServiceClient
         /// </summary>
         public bool RetBoolThreeDiffParamIIOO<S, T, U>(delBoolSTUUiioo<S, T, U> del, S s, T t, out U u1, out U u2)
         {
-            List<object> ret = new List<object>();
             u1 = default(U);
             u2 = default(U);
-
-            ret = WorkerMethodForRetrying(del, s, t, u1, u2);
+            List<object> ret = WorkerMethodForRetrying(del, s, t, u1, u2);
 
             u1 = (U)ret[3];
             u2 = (U)ret[4];
@@ -204,10 +194,8 @@ namespace CommandServiceClient
         public delegate bool delBoolSTUViiio<S, T, U, V>(S s, T t, U u, out V v);
         public bool RetBoolFourDiffParamIIIO<S, T, U, V>(delBoolSTUViiio<S, T, U, V> del, S s, T t, U u, out V v)
         {
-            List<object> ret = new List<object>();
             v = default(V);
-
-            ret = WorkerMethodForRetrying(del, s, t, u, v);
+            List<object> ret = WorkerMethodForRetrying(del, s, t, u, v);
 
             v = (V)ret[4];
 
@@ -217,10 +205,8 @@ namespace CommandServiceClient
         public delegate void delVoidSTUViiio<S, T, U, V>(S s, T t, U u, out V v);
         public void RetVoidFourDiffParamIIIO<S, T, U, V>(delVoidSTUViiio<S, T, U, V> del, S s, T t, U u, out V v)
         {
-            List<object> ret = new List<object>();
             v = default(V);
-
-            ret = WorkerMethodForRetrying(del, s, t, u, v);
+            List<object> ret = WorkerMethodForRetrying(del, s, t, u, v);
 
             v = (V)ret[4];
         }
@@ -231,12 +217,10 @@ namespace CommandServiceClient
         /// </summary>
         public bool RetBoolFourDiffParamIOOO<S, T, U, V>(delBoolSTUViooo<S, T, U, V> del, S s, out T t, out U u, out V v)
         {
-            List<object> ret = new List<object>();
             t = default(T);
             u = default(U);
             v = default(V);
-
-            ret = WorkerMethodForRetrying(del, s, t, u, v);
+            List<object> ret = WorkerMethodForRetrying(del, s, t, u, v);
 
             t = (T)ret[2];
             u = (U)ret[3];
@@ -251,10 +235,8 @@ namespace CommandServiceClient
         /// </summary>
         public bool RetBoolFiveDiffParamIIIIIO<S, T, U, V, W>(delBoolSTUVVWiiiiio<S, T, U, V, W> del, S s, T t, U u, V v1, V v2, out W w)
         {
-            List<object> ret = new List<object>();
             w = default(W);
-
-            ret = WorkerMethodForRetrying(del, s, t, u, v1, v2, w);
+            List<object> ret = WorkerMethodForRetrying(del, s, t, u, v1, v2, w);
 
             w = (W)ret[6];
 
@@ -267,12 +249,10 @@ namespace CommandServiceClient
         /// </summary>
         public bool RetBoolFourDiffParamIIOOO<S, T, U, V>(delBoolSTUUViiooo<S, T, U, V> del, S s, T t, out U u1, out U u2, out V v)
         {
-            List<object> ret = new List<object>();
             u1 = default(U);
             u2 = default(U);
             v = default(V);
-
-            ret = WorkerMethodForRetrying(del, s, t, u1, u2, v);
+            List<object> ret = WorkerMethodForRetrying(del, s, t, u1, u2, v);
 
             u1 = (U)ret[3];
             u2 = (U)ret[4];
@@ -323,10 +303,8 @@ namespace CommandServiceClient
         /// </summary>
         public LockStatus RetLockStatusThreeDiffParamIIO<S, T, U>(delLockStatusSTU<S, T, U> del, S s, T t, out U u)
         {
-            List<object> ret = new List<object>();
             u = default(U);
-
-            ret = WorkerMethodForRetrying(del, s, t, u);
+            List<object> ret = WorkerMethodForRetrying(del, s, t, u);
 
             u = (U)ret[3];
 
@@ -413,10 +391,8 @@ namespace CommandServiceClient
         /// </summary>
         public ValidationStatus RetValidationStatusTwoDiffParamIO<S, T>(delValStatSTio<S, T> del, S s, out T t)
         {
-            List<object> ret = new List<object>();
             t = default(T);
-
-            ret = WorkerMethodForRetrying(del, s, t);
+            List<object> ret = WorkerMethodForRetrying(del, s, t);
 
             t = (T)ret[2];
 
@@ -430,10 +406,8 @@ namespace CommandServiceClient
         /// </summary>
         public ValidationStatus RetValidationStatusThreeDiffParamIOI<S, T, U>(delValStatSTUioi<S, T, U> del, S s, out T t, U u)
         {
-            List<object> ret = new List<object>();
             t = default(T);
-
-            ret = WorkerMethodForRetrying(del, s, t, u);
+            List<object> ret = WorkerMethodForRetrying(del, s, t, u);
 
             t = (T)ret[2];
 
@@ -443,20 +417,13 @@ namespace CommandServiceClient
         public delegate DataFormatVersion delDataFormatVersionSi<S>(S s);
         public DataFormatVersion RetDataFormatVersionOneDiffParamI<S>(delDataFormatVersionSi<S> del, S s)
         {
-            List<object> ret = new List<object>();
-
-            ret = WorkerMethodForRetrying(del, s);
-
-            return (DataFormatVersion)ret[0];
+            return (DataFormatVersion)WorkerMethodForRetrying(del, s)[0];
         }
 
         public delegate DataFormatVersion delDataFormatVersionSTii<S, T>(S s, T t);
         public DataFormatVersion RetDataFormatVersionTwoDiffParamII<S, T>(delDataFormatVersionSTii<S, T> del, S s, T t)
         {
-            List<object> ret = new List<object>();
-            ret = WorkerMethodForRetrying(del, s, t);
-
-            return (DataFormatVersion)ret[0];
+            return (DataFormatVersion)WorkerMethodForRetrying(del, s, t)[0];
         }
 
         #endregion

@@ -94,7 +94,7 @@ namespace DataStorageUtility
       {
         // Only whether parsing throws matters; the parsed Uri is discarded. A host like "::1"
         // works because uriString brackets it first.
-        Uri uri = new Uri(uriStr);
+        new Uri(uriStr);
         return true;
       }
       catch (System.Exception)

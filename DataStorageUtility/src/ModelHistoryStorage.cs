@@ -148,7 +148,7 @@ namespace DataStorageUtility
                     {
                         // Create ModelHistory table
                         createTableCommand.CommandText = sCmdTxtCreateModelHistoryTable;
-                        int rowsAffected = createTableCommand.ExecuteNonQuery();
+                        createTableCommand.ExecuteNonQuery();
                     }
 
                     return;
@@ -620,17 +620,14 @@ namespace DataStorageUtility
                                     case Columns.ModelSize:
                                     case Columns.SupportSize:
                                         {
-                                            var addColumnStatment = string.Format(
+                                            addColumnCommand.CommandText = string.Format(
                                                 sCmdTxtAddColumnFormat, 
                                                 sModelHistoryTableName,
                                                 c,
                                                 "INTEGER",
                                                 defaultSize);
-
-                                            addColumnCommand.CommandText = addColumnStatment;
                                            
-                                            int rowsAffected = addColumnCommand.ExecuteNonQuery();
-                                            rowsAffected++;
+                                            addColumnCommand.ExecuteNonQuery();
                                             break;
                                         }
                                     default:

@@ -30,7 +30,7 @@ namespace DataStorageUtility {
         /// <param name="token"></param>
         /// <returns></returns>
         public static string UserModelDataPath(ServiceModelSessionToken token) {
-            return (UserModelDataPath(DataStorageUtils.getModelStoragePathUsingModelPath(token.ModelPath), (string)token.UserName));
+            return (UserModelDataPath(DataStorageUtils.getModelStoragePathUsingModelPath(token.ModelPath), token.UserName));
         }
 
         /// <summary>
@@ -60,7 +60,7 @@ namespace DataStorageUtility {
         /// <param name="token"></param>
         /// <returns></returns>
         public static string UserModelPermissionsPath(ServiceModelSessionToken token) {
-            return (Path.Combine(UserFolderPath(DataStorageUtils.getModelStoragePathUsingModelPath(token.ModelPath), (string)token.UserName), DataStorageUtils.modelPermissionsFolderName()));
+            return (Path.Combine(UserFolderPath(DataStorageUtils.getModelStoragePathUsingModelPath(token.ModelPath), token.UserName), DataStorageUtils.modelPermissionsFolderName()));
         }
 
         /// <summary>
@@ -103,9 +103,9 @@ namespace DataStorageUtility {
                         // character, falls through to the shared model data folder below instead
                         // of reaching the caller.
                         try {
-                            string modelStoragePath = DataStorageUtils.getModelStoragePathUsingModelPath((string)strStoragePath);
+                            string modelStoragePath = DataStorageUtils.getModelStoragePathUsingModelPath(strStoragePath);
                             string usersRootPath = Path.Combine(modelStoragePath, DataStorageUtils.usersRootFolderNameForTransactionalSafety());
-                            string dataPath = UserModelDataPath(modelStoragePath, (string)strUserName);
+                            string dataPath = UserModelDataPath(modelStoragePath, strUserName);
                             string userFilePath = Path.Combine(dataPath, strFileName);
                             // Both checks are needed: the user name could carry ".." or a rooted
                             // path and climb out of the users root, and the file name could climb
@@ -251,7 +251,7 @@ namespace DataStorageUtility {
             }
             string strModelPath = DataStorageUtils.getModelStoragePathUsingModelPath(sessionToken.ModelPath);
             string strPath = DataStorageUtils.getModelDataPathUsingModelPath(sessionToken.ModelPath);
-            string strUserModelDataPath = UserModelDataPath(strModelPath, (string)sessionToken.UserName);
+            string strUserModelDataPath = UserModelDataPath(strModelPath, sessionToken.UserName);
             DataStorageUtils.LogMessage("Beginning to CommitData to location:"+strPath);
             if (Directory.Exists(strUserModelDataPath)) {
                 // The list is taken before the move, so it holds the staging paths, not the

@@ -133,7 +133,7 @@ namespace DataStorageUtility.ModelStorage
       if (object.ReferenceEquals(otherStreamId, null))
         return 1;
 
-      return ((Enum)mModelDataStreamType).CompareTo(otherStreamId.StreamType);
+      return mModelDataStreamType.CompareTo(otherStreamId.StreamType);
     }
 
     private ModelDataStreamType mModelDataStreamType;

@@ -124,8 +124,7 @@ namespace DataStorageUtility.OleFile
             try
             {
                // Commit succeeds only if no other commit happened since this stream was opened.
-               STGC conversionFlag = STGC.STGC_ONLYIFCURRENT;
-               mCOMStream.Commit((Int32)conversionFlag);
+               mCOMStream.Commit((int)STGC.STGC_ONLYIFCURRENT);
             }
             catch (COMException ex)
             {
