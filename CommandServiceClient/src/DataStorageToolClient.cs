@@ -684,7 +684,7 @@ namespace CommandServiceClient
                     // The source path assumes files live in the model's "<name>_backup" folder
                     // next to MODEL_PATH, even when a list entry holds a relative path.
                     string source = Path.Combine
-                        (Path.Combine(Path.GetDirectoryName(MODEL_PATH), Path.GetFileNameWithoutExtension(MODEL_PATH) + "_backup"), fileNameInBackUp);
+                        (Path.Combine(Path.GetDirectoryName(MODEL_PATH), Path.GetFileNameWithoutExtension(MODEL_PATH) + backupFolderSuffix), fileNameInBackUp);
                     // Only the file name is kept at the target, so two list entries with the same
                     // name in different subfolders would land on one file.
                     string target = Path.Combine(TARGET_DIR, Path.GetFileName(fileNameInBackUp));

@@ -89,7 +89,7 @@ namespace DataStorageUtility
         XmlDocument xmlDocument = getXmlDocument(fileStream);        
         // If the element is absent, element is null and the NullReferenceException is wrapped as a
         // corruption exception.
-        XmlElement element = xmlDocument.SelectSingleNode("/" + sRootElementName + "/" + sDataFormatVersion) as XmlElement;
+        XmlElement element = xmlDocument.SelectSingleNode(sSlash + sRootElementName + sSlash + sDataFormatVersion) as XmlElement;
         try 
         {
           return (DataFormatVersion)Enum.Parse(typeof(DataFormatVersion), element.InnerText);
@@ -113,7 +113,7 @@ namespace DataStorageUtility
       using (FileStream fileStream = DataStorageUtils.openFileWithRetry(mIdentificationFilePath, true))
       {
         XmlDocument xmlDocument = getXmlDocument(fileStream);
-        XmlElement element = xmlDocument.SelectSingleNode("/" + sRootElementName + "/" + sPermissionsFormatVersion) as XmlElement;
+        XmlElement element = xmlDocument.SelectSingleNode(sSlash + sRootElementName + sSlash + sPermissionsFormatVersion) as XmlElement;
 
         try
         {
@@ -138,7 +138,6 @@ namespace DataStorageUtility
       using (FileStream fileStream = DataStorageUtils.openFileWithRetry(mIdentificationFilePath, true))
       {
         XmlDocument xmlDocument = getXmlDocument(fileStream);
-        // Uses the same "/CentralModel/..." path as the other getters, built from sSlash.
         XmlElement element = xmlDocument.SelectSingleNode(sSlash + sRootElementName + sSlash + sPermissionsIdentity) as XmlElement;
 
         try

@@ -213,8 +213,7 @@ namespace DataStorageUtility.OleFile
             {
                 try
                 {
-                    // 0x2 is passed as the commit flag to IStorage.Commit.
-                    COMStorage.Commit(0x2);
+                    COMStorage.Commit((uint)STGC.STGC_ONLYIFCURRENT);
                 }
                 catch (COMException ex)
                 {
