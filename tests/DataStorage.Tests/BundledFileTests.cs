@@ -13,7 +13,7 @@ using Xunit;
 
 namespace DataStorage.Tests
 {
-    // C1: the bundled model file from a central model, and U6: the argument checks of RvtFile.
+    // The bundled model file from a central model, and the argument checks of RvtFile.
     public class BundledFileTests : IDisposable
     {
         private readonly FramingServer mServer = StandIn.Start();

@@ -9,7 +9,8 @@ using Xunit;
 
 namespace DataStorage.Tests
 {
-    // C2-C6 and C9 against the stand-in server, through DataStorageDataClient.
+    // Data service calls and their fault translation against the stand-in server, through
+    // DataStorageDataClient.
     public class DataClientTests : IDisposable
     {
         private readonly FramingServer mServer = StandIn.Start();

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace DataStorage.Tests
 {
-    // C9: the rules by which DataStorageExceptionHandlerUtility types service faults.
+    // The rules by which DataStorageExceptionHandlerUtility types service faults.
     public class FaultTranslationTests
     {
         private static FaultException Fault<T>() where T : new()

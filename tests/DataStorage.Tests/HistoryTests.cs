@@ -8,7 +8,7 @@ using Xunit;
 
 namespace DataStorage.Tests
 {
-    // U5: model history in SQLite.
+    // Model history in SQLite.
     public class HistoryTests
     {
         [Fact]

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace DataStorage.Tests
 {
-    // U11 logging, C11 folder reset and backup stream path.
+    // Logging, folder reset and backup stream path.
     public class LoggingTests : IDisposable
     {
         private readonly string mFolder = TestEnvironment.NewFolder("logs");

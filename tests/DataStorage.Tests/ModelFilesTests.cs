@@ -11,7 +11,7 @@ using Xunit;
 
 namespace DataStorage.Tests
 {
-    // U3 model identification file, U4 model data versions.
+    // Model identification file and model data versions.
     public class ModelFilesTests
     {
         private static readonly string[] sFormat03Streams = { "global", "history", "elemtable", "partitiontable", "incrementtable", "formats", "contents", "preview", "basicfileinfo" };

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace DataStorage.Tests
 {
-    // U9: permission file paths and lock database names.
+    // Permission file paths and lock database names.
     public class PermissionsAndLockNamesTests
     {
         [Fact]

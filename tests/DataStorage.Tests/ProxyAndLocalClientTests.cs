@@ -9,7 +9,7 @@ using Xunit;
 
 namespace DataStorage.Tests
 {
-    // C7, C8 and C12: central server names, proxies, and calls through the configured local server.
+    // Central server names, proxies, and calls through the configured local server.
     public class ProxyAndLocalClientTests : IDisposable
     {
         private readonly FramingServer mCentral = StandIn.Start();

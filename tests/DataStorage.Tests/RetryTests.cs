@@ -5,7 +5,7 @@ using Xunit;
 
 namespace DataStorage.Tests
 {
-    // C10: GeneralRetryAlgo.
+    // GeneralRetryAlgo.
     public class RetryTests
     {
         private int mCalls;

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace DataStorage.Tests
 {
-    // U1 storage layout, U2 settings, U10 server switches.
+    // Storage layout, settings and server switches.
     public class SettingsAndLayoutTests
     {
         [Fact]

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace DataStorage.Tests
 {
-    // U7 async upload tracker, U8 transactional safety.
+    // Async upload tracker and transactional safety.
     public class TrackerAndTransactionalSafetyTests
     {
         [Fact]
