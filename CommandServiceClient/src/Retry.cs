@@ -334,9 +334,9 @@ namespace CommandServiceClient
             return (LatestModelVersionResponseMessage)WorkerMethodForRetrying(del, t)[0];
         }
 
-        public delegate GetSizeResponseMessage delgetSizeResponseMessageT<T>(T t);
+        public delegate GetSizeResponseMessage delGetSizeResponseMessageT<T>(T t);
 
-        public GetSizeResponseMessage RetGetSizeResponseMessageOneParamI<T>(delgetSizeResponseMessageT<T> del, T t)
+        public GetSizeResponseMessage RetGetSizeResponseMessageOneParamI<T>(delGetSizeResponseMessageT<T> del, T t)
         {
             return (GetSizeResponseMessage)WorkerMethodForRetrying(del, t)[0];
         }

@@ -14,12 +14,12 @@ namespace DataStorageUtility.Logging {
     public class DataStorageMultipleXmlWritersTraceListener : XmlWriterTraceListener {
         private String mDirectoryPath = String.Empty;
         private String mFileNameWithoutExt = String.Empty;
-        private String mFileExtention = String.Empty;
+        private String mFileExtension = String.Empty;
 
         private const String sFileCountQuotaAttribute = "maxFileCount";
         private const String sFileSizeQuotaAttribute = "maxFileSizeInKB";
         private const String sDefaultLogFileName = "defaultLogFile";
-        private const String sDefaultLogFileExtention = ".svclog";
+        private const String sDefaultLogFileExtension = ".svclog";
         private const Int32 sDefaultMaxFileCount = 4;
         /// <summary>
         /// Used as bytes: 256 MB. A configured maxFileSizeInKB is multiplied by 1024 to match.
@@ -76,13 +76,13 @@ namespace DataStorageUtility.Logging {
             : base(new MemoryStream()) {
             mDirectoryPath = Path.GetDirectoryName(filePath);
             mFileNameWithoutExt = Path.GetFileNameWithoutExtension(filePath);
-            mFileExtention = Path.GetExtension(filePath);
+            mFileExtension = Path.GetExtension(filePath);
 
         }
 
         public DataStorageMultipleXmlWritersTraceListener()
             //Using a GUID avoids the possibility of overwriting 
-            : this(String.Format("{0}.{1}{2}", sDefaultLogFileName, Guid.NewGuid(), sDefaultLogFileExtention)) { }
+            : this(String.Format("{0}.{1}{2}", sDefaultLogFileName, Guid.NewGuid(), sDefaultLogFileExtension)) { }
 
         protected override String[] GetSupportedAttributes() {
             String[] baseAttribs = base.GetSupportedAttributes();
@@ -191,7 +191,7 @@ namespace DataStorageUtility.Logging {
             DirectoryInfo logDir = new DirectoryInfo(String.IsNullOrEmpty(mDirectoryPath) ? "." : mDirectoryPath);
             // The pattern "name.*ext" matches only this listener's files; any whose middle part
             // does not parse as a number is skipped below.
-            FileInfo[] filesInLogDir = logDir.GetFiles(String.Format("{0}.*{1}", mFileNameWithoutExt, mFileExtention), SearchOption.TopDirectoryOnly);
+            FileInfo[] filesInLogDir = logDir.GetFiles(String.Format("{0}.*{1}", mFileNameWithoutExt, mFileExtension), SearchOption.TopDirectoryOnly);
             foreach (FileInfo existingLogFile in filesInLogDir) {
                 Int32 extractedNum = -1;
                 try {
@@ -213,7 +213,7 @@ namespace DataStorageUtility.Logging {
         }
 
         private String compileNumberedFilePath(Int32 fileNum) {
-            return Path.Combine(mDirectoryPath, String.Format("{0}.{1}{2}", mFileNameWithoutExt, fileNum, mFileExtention));
+            return Path.Combine(mDirectoryPath, String.Format("{0}.{1}{2}", mFileNameWithoutExt, fileNum, mFileExtension));
         }
     }
 }
